@@ -1028,6 +1028,8 @@ namespace NationalInstruments.LabVIEW
     // Internal Method and Delegate Defs
     //--------------------------------------------------------------------------
     internal delegate Object GetValueDelegate(Object obj, Object[] index);
+    internal delegate void SetValueDelegate(Object obj, Object value, Object[] index);
+    internal delegate Object InvokeDelegate(Object obj, Object[] parameters);
 
     //------------------------------------------------------------------------------
     //    LVLicenseContext
@@ -1075,7 +1077,6 @@ namespace NationalInstruments.LabVIEW
         public sealed override System.ComponentModel.LicenseUsageMode UsageMode
         {
             get { return m_usageMode; }
-            set { m_usageMode = value; }
         }
 
         private Hashtable m_savedLicenseKeys;

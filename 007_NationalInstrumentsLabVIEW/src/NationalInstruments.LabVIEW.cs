@@ -27,12 +27,36 @@ namespace NationalInstruments.LabVIEW
     }
   }
 
+  /// <summary>
+  /// The host function that an event calls: it gets the callback info and the event's arguments as
+  /// an ObjectId of the argument array, whose elements it may replace for by-reference arguments,
+  /// and hands back an ObjectId of the return value (an empty one for none), which is released here.
+  /// </summary>
+  [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Cdecl)]
+  public delegate ObjectId LVEventCallback(ref CallbackInfo info, ObjectId args);
+
   public sealed class CallbackHandler
   {
     private static Type m_typeVoid = typeof(void);
 
     public CallbackHandler()
     {
+    }
+
+    public object CallLabView(CallbackInfo info, object[] args, Type returnType)
+    {
+      LVEventCallback callback = (LVEventCallback)System.Runtime.InteropServices.Marshal.GetDelegateForFunctionPointer(
+        info.ViReference, typeof(LVEventCallback));
+      ObjectId argsId = new ObjectId(args);
+      try {
+        ObjectId resultId = callback(ref info, argsId);
+        object result = resultId.Target;
+        resultId.Finalize();
+        return IsVoid(returnType) ? null : result;
+      }
+      finally {
+        argsId.Finalize();
+      }
     }
 
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]

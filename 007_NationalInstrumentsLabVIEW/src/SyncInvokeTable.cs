@@ -42,6 +42,40 @@ namespace NationalInstruments.LabVIEW
             }            
         }
 
+        public ISynchronizeInvoke LookupControl(object key)
+        {
+            Monitor.Enter(m_lock);
+            try
+            {
+                // A missing key, or a control that has been collected, gives null.
+                Object controlRef = (key == null) ? null : m_syncInvokeTable[key];
+                return (controlRef == null) ? null : ((GCHandle)controlRef).Target as ISynchronizeInvoke;
+            }
+            finally
+            {
+                Monitor.Exit(m_lock);
+            }
+        }
+
+        public void RemoveControl(object key)
+        {
+            Monitor.Enter(m_lock);
+            try
+            {
+                Object controlRef = (key == null) ? null : m_syncInvokeTable[key];
+                if (controlRef != null)
+                {
+                    // The weak handle is freed with its entry.
+                    ((GCHandle)controlRef).Free();
+                    m_syncInvokeTable.Remove(key);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_lock);
+            }
+        }
+
         private object m_lock;
         private Hashtable m_syncInvokeTable;
     }   // end SyncInvokeTable class
