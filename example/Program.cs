@@ -1,6 +1,9 @@
 using System;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
+using NationalInstruments.LabVIEW;
 
 // Does what a caller of each library part does: one case a part, named by the first argument.
 static class Program
@@ -13,8 +16,9 @@ static class Program
             case "tls": return Tls();
             case "marc": return Marc(args[1]);
             case "excel": return Excel(args[1], args[2]);
+            case "labview": return LabVIEW(args[1], args[2]);
             default:
-                Console.Error.WriteLine("usage: example word|tls|marc|excel ... (see README)");
+                Console.Error.WriteLine("usage: example word|tls|marc|excel|labview ... (see README)");
                 return 2;
         }
     }
@@ -75,6 +79,44 @@ static class Program
             for (int c = 0; c < row.Length; c++) row[c] = cells[r, c];
             Console.WriteLine(string.Join("\t", row));
         }
+        return 0;
+    }
+
+    // 007: labview ASCII-TEXT NUMBER (the host's part: everything goes through DNRuntime)
+    static int LabVIEW(string text, string number)
+    {
+        var runtime = new DNRuntime(0);
+
+        ObjectId[] ids = { new ObjectId(), new ObjectId(text) };
+        runtime.InvokeMethod(1, typeof(Alnobex.MARC21Unicode), new ObjectId(), "DecodeAsciiEntities",
+            new[] { typeof(string), typeof(string) }, new[] { 0, 0 }, ref ids);
+        Console.WriteLine("MARC21Unicode.DecodeAsciiEntities: " + ids[0].Target);
+
+        ids = new[] { new ObjectId(), new ObjectId(number), new ObjectId(0) };
+        runtime.InvokeMethod(1, typeof(int), new ObjectId(), "TryParse",
+            new[] { typeof(bool), typeof(string), typeof(int).MakeByRefType() }, new[] { 0, 0, 2 }, ref ids);
+        Console.WriteLine("Int32.TryParse: " + ids[0].Target + ", out " + ids[2].Target);
+
+        var timer = new ObjectId(new System.Timers.Timer());
+        var interval = new ObjectId(50.0);
+        runtime.InvokeProperty(0, typeof(System.Timers.Timer), timer, "Interval", typeof(double), false, ref interval);
+        var fired = new ManualResetEvent(false);
+        LVEventCallback host = (ref CallbackInfo info, ObjectId args) =>
+        {
+            var e = (System.Timers.ElapsedEventArgs)((object[])args.Target)[1];
+            Console.WriteLine("Elapsed at " + e.SignalTime.ToString("HH:mm:ss.fff") + ", cookie " + info.Cookie);
+            fired.Set();
+            return new ObjectId();
+        };
+        IntPtr callback = Marshal.GetFunctionPointerForDelegate(host);
+        runtime.RegisterEvent(true, typeof(System.Timers.Timer), timer, 0, 0, "Elapsed", callback, new IntPtr(1), IntPtr.Zero);
+        ObjectId[] none = { new ObjectId() };
+        runtime.InvokeMethod(0, typeof(System.Timers.Timer), timer, "Start", new[] { typeof(void) }, new[] { 0 }, ref none);
+        Console.WriteLine("Fired: " + fired.WaitOne(5000));
+        runtime.RegisterEvent(false, typeof(System.Timers.Timer), timer, 0, 0, "Elapsed", callback, new IntPtr(1), IntPtr.Zero);
+        runtime.InvokeMethod(0, typeof(System.Timers.Timer), timer, "Stop", new[] { typeof(void) }, new[] { 0 }, ref none);
+        runtime.FreeInstance(timer, 1);
+        GC.KeepAlive(host);
         return 0;
     }
 }
