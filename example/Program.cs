@@ -12,15 +12,33 @@ static class Program
     {
         switch (args.Length > 0 ? args[0] : "")
         {
+            case "license": return License(args[1], args[2]);
             case "word": return Word(args[1], args[2], args.Length > 3 ? args[3] : "");
             case "tls": return Tls();
             case "marc": return Marc(args[1]);
             case "excel": return Excel(args[1], args[2]);
             case "labview": return LabVIEW(args[1], args[2]);
             default:
-                Console.Error.WriteLine("usage: example word|tls|marc|excel|labview ... (see README)");
+                Console.Error.WriteLine("usage: example license|word|tls|marc|excel|labview ... (see README)");
                 return 2;
         }
+    }
+
+    // 001: license SERVER-URL SERIAL
+    static int License(string url, string serial)
+    {
+        var license = new XRayLicenseDLL.XRayLicenseDLLClass();
+        license.Init(url, "EXAMPLE-PRODUCT", "example");
+        license.SetProductVersion("1.0");
+        Console.WriteLine("StartSession: " + license.StartSession());
+        Console.WriteLine("TryToActivate: " + license.TryToActivate(serial));
+        Console.WriteLine("GetLastError: " + license.GetLastError());
+        Console.WriteLine("IsActivated: " + license.IsActivated());
+        string key = "", keySerial = "", keyProduct = "", keyVersion = "";
+        Console.WriteLine("GetRequestKey: " + license.GetRequestKey(serial, ref key) + " " + key);
+        Console.WriteLine("VerifyRequestKey: " + license.VerifyRequestKey(key, ref keySerial, ref keyProduct, ref keyVersion)
+            + " " + keySerial + " " + keyProduct + " " + keyVersion);
+        return 0;
     }
 
     // 002: word topdf|toword|xlstopdf SOURCE [TARGET]
