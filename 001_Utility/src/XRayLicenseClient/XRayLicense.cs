@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -54,6 +55,7 @@ namespace XRayLicenseClient
         bool m_bAnalytics = false;
         bool m_bVersionCheck = false;
         int m_hwKeyMode = 0;
+        string[] m_hardwareIds = null;
         CRYPTMODE m_cryptMode = CRYPTMODE.NONE;
         ACTIVATION_CHECK_MODE m_checkMode = ACTIVATION_CHECK_MODE.ALWAYS;
         int m_checkCounter = 0;
@@ -170,27 +172,35 @@ namespace XRayLicenseClient
             return new ModifyRegistry(ModifyRegistry.REGISTRY_TYPE.CURRENTUSER, "SOFTWARE\\XRayLicense\\" + m_productId);
         }
 
-        private bool EmulateCppMode()
+        /// <summary>
+        /// This machine's disk serial, processor id and MAC address, read once for the hardware key
+        /// mode (mode 1 reads them as the C++ client does).
+        /// </summary>
+        private string[] HardwareIds()
         {
-            return m_hwKeyMode == 1;
+            if (m_hardwareIds == null)
+            {
+                bool cpp = m_hwKeyMode == 1;
+                m_hardwareIds = new[] { Info.GetHDSerialNumber(cpp), Info.GetCPUId(cpp), Info.GetMacAddress(cpp) };
+            }
+            return m_hardwareIds;
         }
 
         private string GetHardwareKey()
         {
-            bool cpp = EmulateCppMode();
-            return CryptLib.getMd5Hash(Info.GetHDSerialNumber(cpp) + Info.GetCPUId(cpp) + Info.GetMacAddress(cpp));
+            return CryptLib.getMd5Hash(string.Concat(HardwareIds()));
         }
 
         // Activated here: a stored serial whose hardware ids are this machine's, and not expired.
         private ACTIVATION_STATE LocalState()
         {
             ModifyRegistry store = LocalStore();
-            bool cpp = EmulateCppMode();
+            string[] ids = HardwareIds();
             string serial = store.Read("SERIAL");
             if (string.IsNullOrEmpty(serial) ||
-                store.Read("HDSERIAL") != Info.GetHDSerialNumber(cpp) ||
-                store.Read("CPUSERIAL") != Info.GetCPUId(cpp) ||
-                store.Read("MACADDRESS") != Info.GetMacAddress(cpp))
+                store.Read("HDSERIAL") != ids[0] ||
+                store.Read("CPUSERIAL") != ids[1] ||
+                store.Read("MACADDRESS") != ids[2])
             {
                 return ACTIVATION_STATE.NOT_ACTIVATED;
             }
@@ -199,7 +209,7 @@ namespace XRayLicenseClient
 
         private void StoreActivation(string serial, string answer)
         {
-            bool cpp = EmulateCppMode();
+            string[] ids = HardwareIds();
             PRODUCT_EXPIRATION_MODE mode;
             if (!Enum.TryParse(Field(answer, "expmode"), true, out mode))
                 mode = PRODUCT_EXPIRATION_MODE.NONE;
@@ -212,9 +222,9 @@ namespace XRayLicenseClient
             store.Write("PROGRAM", m_productId);
             store.Write("SERIAL", serial);
             store.Write("VERSION", m_version);
-            store.Write("HDSERIAL", Info.GetHDSerialNumber(cpp));
-            store.Write("CPUSERIAL", Info.GetCPUId(cpp));
-            store.Write("MACADDRESS", Info.GetMacAddress(cpp));
+            store.Write("HDSERIAL", ids[0]);
+            store.Write("CPUSERIAL", ids[1]);
+            store.Write("MACADDRESS", ids[2]);
             store.Write("EXPMODE", mode.ToString());
             store.Write("EXPDATE", expDate);
         }
@@ -250,7 +260,8 @@ namespace XRayLicenseClient
         {
             DateTime date;
             ModifyRegistry store = LocalStore();
-            return store.Read("EXPMODE") != null && store.Read("EXPMODE") != PRODUCT_EXPIRATION_MODE.NONE.ToString() &&
+            string mode = store.Read("EXPMODE");
+            return mode != null && mode != PRODUCT_EXPIRATION_MODE.NONE.ToString() &&
                    DateTime.TryParseExact(store.Read("EXPDATE"), DATE_FORMAT, CultureInfo.InvariantCulture, DateTimeStyles.None, out date) &&
                    date < DateTime.Today;
         }
@@ -607,10 +618,7 @@ namespace XRayLicenseClient
         private string Search(string command, string searchStr, int limit, string fromDate, string toDate, params string[] more)
         {
             string[] values = { "search", searchStr, "limit", limit.ToString(), "from", fromDate, "to", toDate };
-            string[] all = new string[values.Length + more.Length];
-            values.CopyTo(all, 0);
-            more.CopyTo(all, values.Length);
-            return AskText(command, all);
+            return AskText(command, values.Concat(more).ToArray());
         }
 
         public string SearchProducts(string productId, int limit)
@@ -852,6 +860,7 @@ namespace XRayLicenseClient
         public void SetHWKeyMode(int mode)
         {
             m_hwKeyMode = mode;
+            m_hardwareIds = null;
         }
 
         public void EnableProxy(bool bEnable)
