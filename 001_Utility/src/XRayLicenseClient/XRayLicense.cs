@@ -308,7 +308,8 @@ namespace XRayLicenseClient
             m_checkCounter = counter;
         }
 
-        // In EVERY_N_SESSIONS mode the sessions are counted in the local data.
+        // In EVERY_N_SESSIONS mode the sessions are counted in the local data; the count starts
+        // again only when the server accepted the check, so a refused or unanswered one stays due.
         private bool IsServerCheckDue()
         {
             if (m_checkMode != ACTIVATION_CHECK_MODE.EVERY_N_SESSIONS)
@@ -317,9 +318,8 @@ namespace XRayLicenseClient
             ModifyRegistry store = LocalStore();
             int.TryParse(store.Read("SESSIONS"), out sessions);
             sessions++;
-            bool due = sessions >= m_checkCounter;
-            store.Write("SESSIONS", (due ? 0 : sessions).ToString());
-            return due;
+            store.Write("SESSIONS", sessions.ToString());
+            return sessions >= m_checkCounter;
         }
 
         public START_SESSION_RESULT StartSession(bool bSkipServerCheck)
@@ -329,8 +329,11 @@ namespace XRayLicenseClient
                 return START_SESSION_RESULT.NOT_ACTIVATED;
             if (state == ACTIVATION_STATE.EXPIRED)
                 return START_SESSION_RESULT.EXPIRED;
-            if (!bSkipServerCheck && IsServerCheckDue() && !Ask("START_SESSION", "serial", GetCurrentSerialNumber()))
+            bool checkDue = !bSkipServerCheck && IsServerCheckDue();
+            if (checkDue && !Ask("START_SESSION", "serial", GetCurrentSerialNumber()))
                 return m_bRefused ? START_SESSION_RESULT.REFUSED : START_SESSION_RESULT.SERVER_ERROR;
+            if (checkDue && m_checkMode == ACTIVATION_CHECK_MODE.EVERY_N_SESSIONS)
+                LocalStore().Write("SESSIONS", "0");
             m_bSessionOpen = true;
             return START_SESSION_RESULT.OK;
         }
