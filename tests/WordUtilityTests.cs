@@ -75,6 +75,20 @@ public class WordUtilityTests : IDisposable
     }
 
     [Fact]
+    public void XLSToPDF_QuitsExcelOnSuccessAndOnError()
+    {
+        string src = Path.Combine(dir, "q.xlsx");
+        var wb = new ClosedXMLWrapper();
+        wb.NewWorkbook("S");
+        wb.SaveAs(src);
+        int running = Microsoft.Office.Interop.Excel.Application.Running;
+        Assert.True(word.XLSToPDF(src, Path.Combine(dir, "q.pdf")));
+        // The target is a folder, so the export fails.
+        Assert.False(word.XLSToPDF(src, Directory.CreateDirectory(Path.Combine(dir, "q-dir.pdf")).FullName));
+        Assert.Equal(running, Microsoft.Office.Interop.Excel.Application.Running);
+    }
+
+    [Fact]
     public void Print_PreviewsAndCloses()
     {
         Assert.True(word.Print(MakeDocx("p.docx")));

@@ -203,8 +203,10 @@ namespace WordUtility
                 object fileFormat = MSWord.WdSaveFormat.wdFormatDocument;
 
                 // An existing target is deleted first, so SaveAs never stops on an overwrite
-                // prompt; if SaveAs then fails the old file is already gone.
-                if (System.IO.File.Exists(destDoc))
+                // prompt; if SaveAs then fails the old file is already gone. A target that is the
+                // source itself (a .doc with an empty destDoc) is kept, as it is the open document.
+                if (System.IO.File.Exists(destDoc) &&
+                    string.Compare(Path.GetFullPath(destDoc), Path.GetFullPath(sourceFile), true) != 0)
                 {
                     System.IO.File.Delete(destDoc);
                 }
@@ -279,6 +281,10 @@ namespace WordUtility
                 return false;
             }
 
+            MSXLS.Application excelApplication = null;
+            MSXLS.Workbook workBook = null;
+            Object missingObject = System.Reflection.Missing.Value;
+
             try
             {
                 if (System.IO.File.Exists(destPdf))
@@ -286,12 +292,11 @@ namespace WordUtility
                     System.IO.File.Delete(destPdf);
                 }
 
-                // This Excel instance is never quit on any path, and every error is swallowed into
-                // a false result rather than thrown.
-                MSXLS.Application excelApplication = new MSXLS.Application();
-                Object missingObject = System.Reflection.Missing.Value;
+                // Excel is quit on every path, and every error is logged and turned into a false
+                // result rather than thrown.
+                excelApplication = new MSXLS.Application();
 
-                MSXLS.Workbook workBook = excelApplication.Workbooks.Open(sourceFile,
+                workBook = excelApplication.Workbooks.Open(sourceFile,
                    missingObject, missingObject, missingObject, missingObject, missingObject,
                    missingObject, missingObject, missingObject, missingObject, missingObject,
                    missingObject, missingObject, missingObject, missingObject);
@@ -302,10 +307,25 @@ namespace WordUtility
 
                 // Closes the workbook without saving so the source spreadsheet stays unchanged.
                 workBook.Close(false, missingObject, missingObject);
+                workBook = null;
             }
-            catch
+            catch (Exception ex)
             {
+                System.Console.WriteLine("XLSToPDF Exception: " + ex.ToString());
+                UpdateLogFile("ERR", "XLSToPDF --> " + sourceFile + " (" + ex.ToString() + ")");
                 return false;
+            }
+            finally
+            {
+                // The workbook is still open here only after an error.
+                if (workBook != null)
+                {
+                    workBook.Close(false, missingObject, missingObject);
+                }
+                if (excelApplication != null)
+                {
+                    excelApplication.Quit();
+                }
             }
             
             // Success is judged by whether the PDF now exists, not only by the absence of an

@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -13,11 +14,29 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Application
     {
+        private static int s_running;
         private readonly Workbooks m_workbooks = new Workbooks();
+
+        // Each Application stands for an Excel process, which keeps running until Quit.
+        public Application()
+        {
+            Interlocked.Increment(ref s_running);
+        }
+
+        // How many Applications have not been quit yet.
+        public static int Running
+        {
+            get { return s_running; }
+        }
 
         public Workbooks Workbooks
         {
             get { return m_workbooks; }
+        }
+
+        public void Quit()
+        {
+            Interlocked.Decrement(ref s_running);
         }
     }
 
