@@ -33,7 +33,13 @@ namespace NationalInstruments.LabVIEW
             try
             {
                 // Store a weak handle to the control under the object, so the
-                // table does not keep the control alive.
+                // table does not keep the control alive. A handle already stored under the
+                // object is freed, as the new one replaces it.
+                Object oldRef = m_syncInvokeTable[key];
+                if (oldRef != null)
+                {
+                    ((GCHandle)oldRef).Free();
+                }
                 m_syncInvokeTable[key] = controlRef;
             }
             finally
