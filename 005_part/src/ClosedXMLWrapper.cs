@@ -61,10 +61,15 @@ public class ClosedXMLWrapper
         if (bReadOnly)
         {
             // The shared read mode lets the file be opened while another program still has it open
-            // for writing.
-            FileStream fileStream = new FileStream(filename,
-                FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            workbook = new XLWorkbook(fileStream);
+            // for writing. The workbook is read from a copy in memory, so the file is closed at
+            // once and a later SaveAs still finds its source.
+            MemoryStream memoryStream = new MemoryStream();
+            using (FileStream fileStream = new FileStream(filename,
+                FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                fileStream.CopyTo(memoryStream);
+            }
+            workbook = new XLWorkbook(memoryStream);
         }
         else
         {
