@@ -101,11 +101,13 @@ namespace Utility
         {
             try
             {
-                RegistryKey rk = baseRegistryKey.CreateSubKey(m_subKey);
-                if (rk == null) return true;
-                // Deleting a value that does not exist throws, so it is logged and gives false.
-                rk.DeleteValue(KeyName);
-                return true;
+                using (RegistryKey rk = baseRegistryKey.CreateSubKey(m_subKey))
+                {
+                    if (rk == null) return true;
+                    // Deleting a value that does not exist throws, so it is logged and gives false.
+                    rk.DeleteValue(KeyName);
+                    return true;
+                }
             }
             catch (Exception ex)
             {
@@ -134,9 +136,11 @@ namespace Utility
         {
             try
             {
-                RegistryKey rk = baseRegistryKey.OpenSubKey(m_subKey);
-                // Zero means either no subkey or a failed read.
-                if (rk != null) return rk.SubKeyCount;
+                using (RegistryKey rk = baseRegistryKey.OpenSubKey(m_subKey))
+                {
+                    // Zero means either no subkey or a failed read.
+                    if (rk != null) return rk.SubKeyCount;
+                }
                 return 0;
             }
             catch (Exception ex)
@@ -150,8 +154,10 @@ namespace Utility
         {
             try
             {
-                RegistryKey rk = baseRegistryKey.OpenSubKey(m_subKey);
-                if (rk != null) return rk.ValueCount;
+                using (RegistryKey rk = baseRegistryKey.OpenSubKey(m_subKey))
+                {
+                    if (rk != null) return rk.ValueCount;
+                }
 
                 return 0;
 
