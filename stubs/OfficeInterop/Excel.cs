@@ -1,5 +1,6 @@
 // Stand-in for the Excel interop (Microsoft.Office.Interop.Excel): only the members that
-// WordUtilityClass calls. Workbooks are exported by LibreOffice, not by Excel.
+// WordUtilityClass calls, and a count of Applications not yet quit. Workbooks are exported by
+// LibreOffice, not by Excel.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
