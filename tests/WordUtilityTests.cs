@@ -61,28 +61,18 @@ public class WordUtilityTests : IDisposable
     }
 
     [Fact]
-    public void XLSToPDF_ConvertsAWorkbookAndRefusesAMissingOne()
+    public void XLSToPDF_ConvertsAWorkbookAndRefusesAMissingOne_QuittingExcelEachTime()
     {
         string src = Path.Combine(dir, "sheet.xlsx");
         var wb = new ClosedXMLWrapper();
         wb.NewWorkbook("S");
         wb.SetSingleCellData("A1", "42");
         wb.SaveAs(src);
+        int running = Microsoft.Office.Interop.Excel.Application.Running;
         string dest = Path.Combine(dir, "sheet-out.pdf");
         Assert.True(word.XLSToPDF(src, dest));
         Assert.True(IsPdf(dest));
         Assert.False(word.XLSToPDF(Path.Combine(dir, "none.xlsx"), dest));
-    }
-
-    [Fact]
-    public void XLSToPDF_QuitsExcelOnSuccessAndOnError()
-    {
-        string src = Path.Combine(dir, "q.xlsx");
-        var wb = new ClosedXMLWrapper();
-        wb.NewWorkbook("S");
-        wb.SaveAs(src);
-        int running = Microsoft.Office.Interop.Excel.Application.Running;
-        Assert.True(word.XLSToPDF(src, Path.Combine(dir, "q.pdf")));
         // The target is a folder, so the export fails.
         Assert.False(word.XLSToPDF(src, Directory.CreateDirectory(Path.Combine(dir, "q-dir.pdf")).FullName));
         Assert.Equal(running, Microsoft.Office.Interop.Excel.Application.Running);
