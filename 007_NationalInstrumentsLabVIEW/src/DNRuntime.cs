@@ -151,8 +151,7 @@ namespace NationalInstruments.LabVIEW
                         // The caller's incoming id is released before it is overwritten by ref, so
                         // the old object is not held.
                         pParameter.Finalize();
-                        ObjectId valueOId = new ObjectId(value);
-                        pParameter = valueOId;
+                        pParameter = new ObjectId(value);
                     }
                     //static property set
                     else
@@ -226,8 +225,7 @@ namespace NationalInstruments.LabVIEW
                             value = propertyInfo.GetValue(obj, null);
                         }
                         // Unlike the static get, the caller's previous id is not released here.
-                        ObjectId objectIdOut = new ObjectId(value);
-                        pParameter = objectIdOut;
+                        pParameter = new ObjectId(value);
                         // If the object's type supports ISynchronizeInvoke, add the value to the
                         // syncInvokeTable so the underlying object will be accessed on
                         // the thread that control. (Make an exception for implementations
@@ -312,8 +310,7 @@ namespace NationalInstruments.LabVIEW
                     {
                         bindingAttr |= BindingFlags.GetField;
                         Object value = type.InvokeMember(fieldName, bindingAttr, null, null, null);
-                        ObjectId objectIdOut = new ObjectId(value);
-                        pParameter = objectIdOut;
+                        pParameter = new ObjectId(value);
                     }
                     // static field set
                     else
@@ -332,8 +329,7 @@ namespace NationalInstruments.LabVIEW
                         // Field access is always made on the calling thread, with no
                         // ISynchronizeInvoke marshalling.
                         Object value = fieldInfo.GetValue(obj);
-                        ObjectId objectIdOut = new ObjectId(value);
-                        pParameter = objectIdOut;
+                        pParameter = new ObjectId(value);
                     }
                     else
                     {
@@ -370,7 +366,6 @@ namespace NationalInstruments.LabVIEW
         {
             Object[] arguments;
             ISynchronizeInvoke syncObject;
-            Object result;
             int i;
             StringBuilder errorMessage;
             ObjectId[] parmIds;
@@ -414,8 +409,8 @@ namespace NationalInstruments.LabVIEW
                 }
 
                 // Lookup the MethodInfo
-                Object result1 = null;
-                ObjectId result2 = new ObjectId();
+                Object result = null;
+                ObjectId resultId = new ObjectId();
                 syncObject = null;
                 BindingFlags bindingFlags = BindingFlags.Public | 
                                             BindingFlags.FlattenHierarchy | 
@@ -441,9 +436,8 @@ namespace NationalInstruments.LabVIEW
                 // supports ISynchronizeInvoke
                 if (invokeType == 1)
                 {
-                    result1 = methodInfo.Invoke(null, arguments);
-                    ObjectId objectIdOut = new ObjectId(result1);
-                    result2 = objectIdOut;
+                    result = methodInfo.Invoke(null, arguments);
+                    resultId = new ObjectId(result);
                 }
                 else
                 {
@@ -463,14 +457,13 @@ namespace NationalInstruments.LabVIEW
                         // The argument array is passed as one object, so the callee fills in
                         // ref/out values in that same array, where they are read back below.
                         Object[] syncArgs = {obj, arguments};
-                        result1 = syncObject.Invoke(invokeDelegate, syncArgs);
+                        result = syncObject.Invoke(invokeDelegate, syncArgs);
                     }
                     else
                     {
-                        result1 = methodInfo.Invoke(obj, arguments);
+                        result = methodInfo.Invoke(obj, arguments);
                     }
-                    ObjectId objectIdOut = new ObjectId(result1);
-                    result2 = objectIdOut;
+                    resultId = new ObjectId(result);
                     // If the return object's type supports ISynchronizeInvoke, add the value to the
                     // syncInvokeTable so the underlying object will be accessed on
                     // the thread that control. (Make an exception for implementations
@@ -478,12 +471,12 @@ namespace NationalInstruments.LabVIEW
                     // NOTE: the object is removed from the table by a call to
                     // to FreeInstance.
                     if (syncObject != null && 
-                        result1 != null && 
-                        !(typeof(ISynchronizeInvoke).IsAssignableFrom(result1.GetType())))
+                        result != null && 
+                        !(typeof(ISynchronizeInvoke).IsAssignableFrom(result.GetType())))
                     {
                         // The call result is tied to the parent's sync object, as in
                         // InvokeProperty.
-                        m_syncInvokeTable.AddControl(result1, syncObject);
+                        m_syncInvokeTable.AddControl(result, syncObject);
                     }
                 }
 
@@ -501,8 +494,7 @@ namespace NationalInstruments.LabVIEW
                 parameterIds[0].Finalize();
                 // The old return id is released and replaced, so value-type results come back as
                 // the boxed copy held by the new id.
-                ObjectId result2Ref = result2;
-                parameterIds[0] = result2Ref;
+                parameterIds[0] = resultId;
 
                 // Now that the reference parameters have been passed back previously we need
                 // to pass back any ref or out parameters to the caller
@@ -520,9 +512,7 @@ namespace NationalInstruments.LabVIEW
                         parameterIds[i].Finalize();
 
                         // Create a new ObjectId holding the new object
-                        ObjectId objectIdOut = new ObjectId(outObj);
-                        ObjectId objectIdOutRef = objectIdOut;
-                        parameterIds[i] = objectIdOutRef;
+                        parameterIds[i] = new ObjectId(outObj);
                     }
                     ++i;
                 }
@@ -814,8 +804,7 @@ namespace NationalInstruments.LabVIEW
         public ObjectId GetObjectForIUnknown(IntPtr pIUnknown)
         {
             Object obj = Marshal.GetObjectForIUnknown(pIUnknown);
-            ObjectId objectId = new ObjectId(obj);
-            return objectId;
+            return new ObjectId(obj);
         }
 
         //--------------------------------------------------------------------------
