@@ -59,7 +59,6 @@ namespace NationalInstruments.LabVIEW
       }
     }
 
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     private static bool IsVoid(Type t)
     {
       if (t != null) {
@@ -68,7 +67,6 @@ namespace NationalInstruments.LabVIEW
       return true;
     }
 
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     private static bool IsNotVoid(Type t)
     {
       if (t != null) {
@@ -93,11 +91,7 @@ namespace NationalInstruments.LabVIEW
       }
       
 
-      Type[] types = new Type[3];
-
-      types.SetValue(typeof(CallbackInfo), 0);
-      types.SetValue(typeof(object[]), 1);
-      types.SetValue(typeof(Type), 2);
+      Type[] types = { typeof(CallbackInfo), typeof(object[]), typeof(Type) };
       // The handler must expose CallLabView taking exactly (CallbackInfo, object[], Type) because
       // the emitted call pushes those three values in that order.
       System.Reflection.MethodInfo mi = handlerType.GetMethod("CallLabView", types);
@@ -118,13 +112,7 @@ namespace NationalInstruments.LabVIEW
 
       System.Reflection.Emit.ILGenerator ilGen = methBuilder.GetILGenerator();
 
-      System.Type[] ilTypes = new System.Type[5];
-
-      ilTypes.SetValue(typeof(IntPtr), 0);
-      ilTypes.SetValue(typeof(IntPtr), 1);
-      ilTypes.SetValue(typeof(IntPtr), 2);
-      ilTypes.SetValue(typeof(int), 3);
-      ilTypes.SetValue(typeof(int), 4);
+      System.Type[] ilTypes = { typeof(IntPtr), typeof(IntPtr), typeof(IntPtr), typeof(int), typeof(int) };
 
       System.Reflection.ConstructorInfo cInfoCtor = typeof(CallbackInfo).GetConstructor(ilTypes);
 
@@ -190,10 +178,8 @@ namespace NationalInstruments.LabVIEW
       Type t;
       while (index < parameterTypes.Length)
       {
-        t = (Type)parameterTypes.GetValue(index);
-        bool byref;
-
-        byref = t.IsByRef;
+        t = parameterTypes[index];
+        bool byref = t.IsByRef;
 
         if (t.HasElementType && byref) {
           t = t.GetElementType();
@@ -216,8 +202,7 @@ namespace NationalInstruments.LabVIEW
       }
 
       if (IsNotVoid(returnType)) {
-        Type[] paramTypes = new System.Type[1];
-        paramTypes.SetValue(typeof(RuntimeTypeHandle), 0);
+        Type[] paramTypes = { typeof(RuntimeTypeHandle) };
 
         System.Reflection.MethodInfo GetTypeFromHandleMethod = typeof(System.Type).GetMethod("GetTypeFromHandle", paramTypes);
 
@@ -250,7 +235,7 @@ namespace NationalInstruments.LabVIEW
       Type paramType;
       while (index < parameterTypes.Length)
       {
-        paramType = (Type)parameterTypes.GetValue(index);
+        paramType = parameterTypes[index];
         // The argument address must be pushed before the array element so Stobj or Stind_Ref finds
         // address then value on the stack.
         if (paramType.HasElementType && paramType.IsByRef) {
