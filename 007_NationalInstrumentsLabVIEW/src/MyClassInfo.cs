@@ -48,14 +48,11 @@ namespace NationalInstruments.LabVIEW
         /// </summary>
         public sealed override bool Equals(Object obj)
         {
-            String other;
-            MyClassInfo classInfo = obj as MyClassInfo;
-            if (classInfo != null)
+            MyClassInfo other = obj as MyClassInfo;
+            if (other != null)
             {
-                 other= classInfo.m_name;
-                 // Equality is an ordinal-insensitive, culture-based name compare, matching
-                 // CompareTo.
-                 return (m_name.CompareTo(other) == 0);
+                 // Equality is a culture-based name compare, matching CompareTo.
+                 return (m_name.CompareTo(other.m_name) == 0);
             }
                 return false;
         }

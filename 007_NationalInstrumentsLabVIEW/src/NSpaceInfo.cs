@@ -59,13 +59,11 @@ namespace NationalInstruments.LabVIEW
 
         public sealed override bool Equals(Object obj)
         {
-            String other;
-            NSpaceInfo classInfo = obj as NSpaceInfo;
-            if (classInfo != null)
+            NSpaceInfo other = obj as NSpaceInfo;
+            if (other != null)
             {
-                 other= classInfo.m_namespace;
                  // Equality compares namespaces only, not the class lists.
-                 return (m_namespace.CompareTo(other) == 0);
+                 return (m_namespace.CompareTo(other.m_namespace) == 0);
             }
     
             return false;
