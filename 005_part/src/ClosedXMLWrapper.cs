@@ -443,18 +443,18 @@ public class ClosedXMLWrapper
         XLColor col;
         
         // Colore del testo
-        col = XLColor.FromArgb((int)textCol);
+        col = XLColor.FromArgb(textCol);
         cell.Style.Font.SetFontColor(col);
 
         // Colore di sfondo
-        col = XLColor.FromArgb((int)bgCol);
+        col = XLColor.FromArgb(bgCol);
         cell.Style.Fill.SetBackgroundColor(col);
 
         // Stile del contorno
         cell.Style.Border.OutsideBorder = borderStyle;
 
         // Colore del contorno
-        col = XLColor.FromArgb((int)borderCol);
+        col = XLColor.FromArgb(borderCol);
         cell.Style.Border.OutsideBorderColor = col;
     }
 
