@@ -137,8 +137,7 @@ namespace Utility
 
         private string formatText(Log.LOG_TYPE type, string tag, string logText)
         {
-            DateTime result = DateTime.Now;
-            string sDateTime = result.ToString();
+            string sDateTime = DateTime.Now.ToString();
 
             string sType = "";
             switch (type)
