@@ -144,9 +144,9 @@ namespace Utility
         }
         
         /// <summary>
-        /// Recupera el n?mero de serie del disco duro de un ordenador.
+        /// Recupera el número de serie del disco duro de un ordenador.
         /// </summary>
-        /// <returns>N?mero de serie del disco duro</returns>
+        /// <returns>Número de serie del disco duro</returns>
         public static string GetHDSerialNumber(bool bEmulateCppMode)
         {
             // In this mode the disk, processor and network card getters all return the same volume
@@ -225,16 +225,16 @@ namespace Utility
         }
 
         /// <summary>
-        /// Recupera la versi?n del sistema operativo.
+        /// Recupera la versión del sistema operativo.
         /// </summary>
-        /// <returns>Versi?n del sistema operativo.</returns>
+        /// <returns>Versión del sistema operativo.</returns>
         public static string GetOS()
         {
             return Environment.OSVersion.ToString();
         }
 
         /// <summary>
-        /// Recupera el n?mero de serie de la tarjeta de red del equipo,
+        /// Recupera el número de serie de la tarjeta de red del equipo,
         /// en concreto recupera la MAC Address
         /// </summary>
         public static string GetMacAddress(bool bEmulateCppMode)
